@@ -9,7 +9,6 @@
  * instantiates the prefab cached by Load, so Load has to run first.
  */
 using BepInEx;
-using BepInEx.Configuration;
 using HarmonyLib;
 using Photon.Pun;
 using REPOLib.Modules;
