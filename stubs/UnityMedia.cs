@@ -138,7 +138,7 @@ namespace UnityEngine
 
         public static AssetBundle LoadFromStream(Stream stream)
         {
-            var lines = new StreamReader(stream).ReadToEnd().Split('\n').Select(line => line.TrimEnd('\r')).Where(line => line.Length > 0).ToArray();
+            var lines = new StreamReader(stream).ReadToEnd().Split('\n').Select(line => line.TrimEnd('\r')).Where(line => line.Length > 0 && line[0] != '#').ToArray();
             if (lines.Length == 0 || lines[0] != "UnityStandInBundle") return null;
             var bundle = new AssetBundle();
             var holder = new GameObject("Asset bundle");
