@@ -86,9 +86,8 @@ namespace UnityEngine
                 copy.transform.rotation = source.transform.rotation;
             }
             foreach (var component in map.Values.OfType<Component>())
-                for (var type = component.GetType(); type != typeof(Component); type = type.BaseType)
-                    foreach (var field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                        if (field.GetValue(component) is Object target && map.TryGetValue(target, out var replacement)) field.SetValue(component, replacement);
+                foreach (var field in Fields(component))
+                    if (field.GetValue(component) is Object target && map.TryGetValue(target, out var replacement)) field.SetValue(component, replacement);
             Engine.Refresh(copy);
             return (T)map[original];
         }
@@ -105,9 +104,8 @@ namespace UnityEngine
             {
                 var clone = (Component)Activator.CreateInstance(component.GetType(), true);
                 var builtIn = component.GetType().Namespace?.StartsWith("UnityEngine") == true;
-                for (var type = component.GetType(); type != typeof(Component); type = type.BaseType)
-                    foreach (var field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                        if (builtIn || field.IsPublic) field.SetValue(clone, field.GetValue(component));
+                foreach (var field in Fields(component))
+                    if (builtIn || field.IsPublic) field.SetValue(clone, field.GetValue(component));
                 if (component is Behaviour behaviour) ((Behaviour)clone).enabledState = behaviour.enabledState;
                 copy.Attach(clone);
                 map[component] = clone;
@@ -115,6 +113,14 @@ namespace UnityEngine
             foreach (var child in source.transform.children)
                 Copy(child.gameObject, map).transform.SetParentRaw(copy.transform);
             return copy;
+        }
+
+        /// <summary>The instance fields that a component's own classes declare.</summary>
+        private static IEnumerable<FieldInfo> Fields(Component component)
+        {
+            for (var type = component.GetType(); type != typeof(Component); type = type.BaseType)
+                foreach (var field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                    yield return field;
         }
     }
 

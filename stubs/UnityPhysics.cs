@@ -105,10 +105,10 @@ namespace UnityEngine
             (layerMask & 1) == 0 ? new Collider[0] : Engine.Objects.Where(item => item.activeInHierarchy).SelectMany(item => item.GetComponents<Collider>()).Where(item => item.enabled).ToArray();
 
         /// <summary>Hits along the path, nearest first; startsInside keeps colliders touched at the start with distance 0.</summary>
-        private static RaycastHit[] Cast(Vector3 origin, float radius, Vector3 direction, float maxDistance, int layerMask, bool startsInside)
+        private static RaycastHit[] Cast(Collider[] colliders, Vector3 origin, float radius, Vector3 direction, float maxDistance, bool startsInside)
         {
             direction = direction.normalized;
-            return Colliders(layerMask)
+            return colliders
                 .Select(collider => (collider, distance: collider.Sweep(origin, direction, radius)))
                 .Where(hit => hit.distance is float distance && distance <= maxDistance && (startsInside || distance > 0f))
                 .Select(hit => new RaycastHit { collider = hit.collider, distance = hit.distance.Value, point = origin + direction * hit.distance.Value })
@@ -117,15 +117,16 @@ namespace UnityEngine
 
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
         {
-            hitInfo = Cast(origin, 0f, direction, maxDistance, layerMask, false).FirstOrDefault();
+            hitInfo = Cast(Colliders(layerMask), origin, 0f, direction, maxDistance, false).FirstOrDefault();
             return hitInfo.collider;
         }
 
         public static bool CapsuleCast(Vector3 point1, Vector3 point2, float radius, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
         {
             // The capsule is swept as five spheres along its axis.
+            var colliders = Colliders(layerMask);
             for (var i = 0; i <= 4; i++)
-                if (Cast(Vector3.Lerp(point1, point2, i / 4f), radius, direction, maxDistance, layerMask, false).Length > 0) return true;
+                if (Cast(colliders, Vector3.Lerp(point1, point2, i / 4f), radius, direction, maxDistance, false).Length > 0) return true;
             return false;
         }
 
@@ -139,7 +140,7 @@ namespace UnityEngine
 
         public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
         {
-            var hits = Cast(origin, radius, direction, maxDistance, layerMask, true);
+            var hits = Cast(Colliders(layerMask), origin, radius, direction, maxDistance, true);
             var count = System.Math.Min(hits.Length, results.Length);
             System.Array.Copy(hits, results, count);
             return count;

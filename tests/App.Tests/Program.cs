@@ -64,11 +64,13 @@ internal static class Program {
 		};
 		start.EnvironmentVariables["XDG_CONFIG_HOME"] = configFolder;
 		using (Process process = Process.Start(start)) {
-			string output = process.StandardOutput.ReadToEnd();
+			// Read while waiting, so that a dialog left open cannot hold the runner past the limit.
+			System.Threading.Tasks.Task<string> output = process.StandardOutput.ReadToEndAsync();
 			if (!process.WaitForExit(60000)) {
 				process.Kill();
+				process.WaitForExit();
 			}
-			return (process.ExitCode, output);
+			return (process.ExitCode, output.Result);
 		}
 	}
 
