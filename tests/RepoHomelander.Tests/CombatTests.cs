@@ -34,6 +34,27 @@ public sealed class CombatTests : PluginTest
     }
 
     [Fact]
+    public void ARoofLowersThePeakAndTheFlightStillHovers()
+    {
+        var (level, vision) = Spawn();
+        var flight = Field<HomelanderFlight>(vision, "flight");
+        var body = Field<Transform>(vision, "body");
+        var roof = new GameObject("Roof").AddComponent<BoxCollider>();
+        roof.size = new Vector3(20f, 0.2f, 20f);
+        roof.transform.position = new Vector3(0f, body.position.y + 1.91f * body.lossyScale.y + 1.3f, 0f);
+        flight.Stop();
+        float highest = 0f;
+        var hovered = false;
+        level.Run(1.6f, _ =>
+        {
+            highest = Mathf.Max(highest, flight.Lift);
+            hovered |= flight.CanFire;
+        });
+        Assert.True(hovered);
+        Assert.InRange(highest, 1.03f, 1.085f);
+    }
+
+    [Fact]
     public void AWallAfterTheAimLocksBlocksTheBeamAndTheGroundedMissDashesSideways()
     {
         var (level, vision) = Spawn(player: GroundRange);
