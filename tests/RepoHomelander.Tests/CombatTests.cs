@@ -41,7 +41,7 @@ public sealed class CombatTests : PluginTest
         var body = Field<Transform>(vision, "body");
         var roof = new GameObject("Roof").AddComponent<BoxCollider>();
         roof.size = new Vector3(20f, 0.2f, 20f);
-        roof.transform.position = new Vector3(0f, body.position.y + 1.91f * body.lossyScale.y + 1.3f, 0f);
+        roof.transform.position = new Vector3(0f, body.position.y - flight.Lift + 1.91f * body.lossyScale.y + 1.3f, 0f);
         flight.Stop();
         float highest = 0f;
         var hovered = false;
