@@ -51,11 +51,13 @@ internal sealed class HeatVision : MonoBehaviour
 	private const float Range = 12f;
 	private const float ChargeSeconds = 1.2f;
 	/// <summary>
-	/// Besides its timing role, this value is reused as a dot-product threshold of 0.25 for the
-	/// facing cone, about 75.5 degrees either side. ChargeSeconds minus this gives the 0.95 s
-	/// before the aim locks.
+	/// ChargeSeconds minus this gives the 0.95 s before the aim locks.
 	/// </summary>
 	private const float AimLockSeconds = 0.25f;
+	/// <summary>
+	/// Dot-product threshold of the facing cone, about 75.5 degrees either side.
+	/// </summary>
+	private const float FacingCone = 0.25f;
 	private const float FlashSeconds = 0.22f;
 	private const float CooldownSeconds = 4f;
 	private const int BeamDamage = 35;
@@ -210,7 +212,7 @@ internal sealed class HeatVision : MonoBehaviour
 		// The vision raycast runs only while charging or when the target lies inside the 0.25 dot
 		// cone of the facing. That facing is the body while flying and the root transform
 		// otherwise.
-		bool visible = charge > 0f || Vector3.Dot(flight.IsActive ? body.forward : transform.forward, toPlayer.normalized) > AimLockSeconds ? SemiFunc.PlayerVisionCheckPosition(origin, aim, Range, player) : false;
+		bool visible = charge > 0f || Vector3.Dot(flight.IsActive ? body.forward : transform.forward, toPlayer.normalized) > FacingCone ? SemiFunc.PlayerVisionCheckPosition(origin, aim, Range, player) : false;
 		flight.Tick(dt, visible);
 		// During the flash the pose holds on the shot point and nothing else runs.
 		if (flash > 0f)
@@ -339,7 +341,7 @@ internal sealed class HeatVision : MonoBehaviour
 			Vector3 aim = AimPoint(player);
 			Vector3 delta = aim - origin;
 			Vector3 direction = Vector3.ProjectOnPlane(delta, Vector3.up);
-			if (delta.sqrMagnitude < selectedDistanceSqr && Vector3.Dot(facing, direction.normalized) > AimLockSeconds && SemiFunc.PlayerVisionCheckPosition(origin, aim, Range, player))
+			if (delta.sqrMagnitude < selectedDistanceSqr && Vector3.Dot(facing, direction.normalized) > FacingCone && SemiFunc.PlayerVisionCheckPosition(origin, aim, Range, player))
 			{
 				selected = player;
 				selectedDistanceSqr = delta.sqrMagnitude;
