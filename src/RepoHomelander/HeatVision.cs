@@ -600,13 +600,13 @@ internal sealed class HomelanderDash
 		// Picks a random side 65 degrees off the miss direction and tries the mirror side if that
 		// path is blocked.
 		float angle = Random.value < 0.5f ? -65f : 65f;
-		Vector3 cardinal = Quaternion.AngleAxis(angle, Vector3.up) * toward;
-		if (!Clear(start, cardinal, Distance))
+		Vector3 sideways = Quaternion.AngleAxis(angle, Vector3.up) * toward;
+		if (!Clear(start, sideways, Distance))
 		{
-			cardinal = Quaternion.AngleAxis(-angle, Vector3.up) * toward;
-			if (!Clear(start, cardinal, Distance)) return;
+			sideways = Quaternion.AngleAxis(-angle, Vector3.up) * toward;
+			if (!Clear(start, sideways, Distance)) return;
 		}
-		Direction = cardinal;
+		Direction = sideways;
 		elapsed = 0f;
 		originalFollowTarget = motor.followTarget;
 		// The lifted follow target is created once and reused by later dashes.
