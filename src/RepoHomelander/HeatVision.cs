@@ -8,10 +8,8 @@
  * along an eased sideways path and raises the rigidbody through a temporary follow target. Create
  * instantiates the prefab cached by Load, so Load has to run first.
  */
-using BepInEx;
 using HarmonyLib;
 using Photon.Pun;
-using REPOLib.Modules;
 using System.IO;
 using UnityEngine;
 

@@ -6,7 +6,6 @@
  * to keep navigation stopped. Land ends a flight early, and Stop or ReleaseMotor hand the original
  * follow target back.
  */
-using REPOLib.Modules;
 using UnityEngine;
 using UnityEngine.AI;
 

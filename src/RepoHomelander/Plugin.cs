@@ -13,7 +13,6 @@ using HarmonyLib;
 using Photon.Pun;
 using Photon.Realtime;
 using REPOLib.Modules;
-using System;
 using System.Linq;
 using UnityEngine;
 
