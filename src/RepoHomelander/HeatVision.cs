@@ -226,8 +226,7 @@ internal sealed class HeatVision : MonoBehaviour
 		}
 		if (dash.IsActive)
 		{
-			Quaternion targetRotation = Quaternion.LookRotation(dash.Direction);
-			body.rotation = Quaternion.RotateTowards(body.rotation, targetRotation, 460f * dt);
+			body.rotation = Quaternion.RotateTowards(body.rotation, Quaternion.LookRotation(dash.Direction), 460f * dt);
 			dash.Tick(dt);
 			Animate(dt, null);
 			return;

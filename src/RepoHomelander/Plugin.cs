@@ -102,10 +102,10 @@ public sealed class Plugin : BaseUnityPlugin
             AccessTools.Field(typeof(REPOLib.Objects.Sdk.EnemyContent), "_setup").SetValue(enemyContent, content);
             enemyContent.SpawnObjects.Add(clone);
 
-            REPOLib.Modules.Enemies.RegisterEnemy(enemyContent);
+            Enemies.RegisterEnemy(enemyContent);
             // The wrapper is destroyed straight after registration, and success is judged only by
             // whether the setup appears in REPOLib's registered list.
-            UnityEngine.Object.Destroy(enemyContent);
+            Destroy(enemyContent);
             if (Enemies.RegisteredEnemies.Contains(content))
             {
                 setup = content;
@@ -130,9 +130,7 @@ public sealed class Plugin : BaseUnityPlugin
         // a later room is advertised too.
         if (currentRoom is not null && currentRoom != advertisedRoom)
         {
-            var localPlayer = PhotonNetwork.LocalPlayer;
-            var properties = new Hashtable { { CoopProperty, CoopProtocol } };
-            if (localPlayer.SetCustomProperties(properties)) advertisedRoom = currentRoom;
+            if (PhotonNetwork.LocalPlayer.SetCustomProperties(new Hashtable { { CoopProperty, CoopProtocol } })) advertisedRoom = currentRoom;
         }
         if (currentRoom is null) advertisedRoom = null;
 
