@@ -210,7 +210,7 @@ internal sealed class HeatVision : MonoBehaviour
 		// The vision raycast runs only while charging or when the target lies inside the 0.25 dot
 		// cone of the facing. That facing is the body while flying and the root transform
 		// otherwise.
-		bool visible = charge > 0f || Vector3.Dot(flight.IsActive ? body.forward : transform.forward, toPlayer.normalized) > FacingCone ? SemiFunc.PlayerVisionCheckPosition(origin, aim, Range, player) : false;
+		bool visible = (charge > 0f || Vector3.Dot(flight.IsActive ? body.forward : transform.forward, toPlayer.normalized) > FacingCone) && SemiFunc.PlayerVisionCheckPosition(origin, aim, Range, player);
 		flight.Tick(dt, visible);
 		// During the flash the pose holds on the shot point and nothing else runs.
 		if (flash > 0f)
@@ -347,7 +347,7 @@ internal sealed class HeatVision : MonoBehaviour
 		return selected;
 	}
 
-	private static bool CanTarget(PlayerAvatar player) => player && player.playerHealth && !PlayerDisabled.Invoke(player);
+	private static bool CanTarget(PlayerAvatar player) => player && player.playerHealth && !PlayerDisabled(player);
 
 	private static Vector3 AimPoint(PlayerAvatar player)
 	{
